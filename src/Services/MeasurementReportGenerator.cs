@@ -29,7 +29,7 @@ namespace RALRITEC.Services
         readonly string _reportPathname;
         readonly SecureString _ownerPW;
 
-        iTextSharp.text.Color BorderColor = iTextSharp.text.Color.DARK_GRAY;
+        iTextSharp.text.BaseColor BorderColor = iTextSharp.text.BaseColor.DarkGray;
         iTextSharp.text.Font fontNormal = iTextSharp.text.FontFactory.GetFont(FontFamily, 10);
         iTextSharp.text.Font fontBold = iTextSharp.text.FontFactory.GetFont(FontFamily, 10, iTextSharp.text.Font.BOLD);
 
@@ -73,7 +73,7 @@ namespace RALRITEC.Services
                 PdfContentByte pdfData = stamper.GetUnderContent(1);
                 pdfData.BeginText();
                 BaseFont bf = BaseFont.CreateFont(FontFamily, BaseFont.CP1252, BaseFont.NOT_EMBEDDED);
-                iTextSharp.text.Font font = FontFactory.GetFont(FontFamily, 64, iTextSharp.text.Color.LIGHT_GRAY);
+                iTextSharp.text.Font font = FontFactory.GetFont(FontFamily, 64, iTextSharp.text.BaseColor.LightGray);
 
                 // The text is tilted along the page diagonal. For the landscape A5 report (595 x
                 // 420 pt), atan2(420, 595) is about 35.2 degrees.
@@ -189,7 +189,7 @@ namespace RALRITEC.Services
                 document.Open();
 
                 // tilt "TELDEVIA Incorporated" across the page
-                iTextSharp.text.Font tiltFont = iTextSharp.text.FontFactory.GetFont(FontFamily, 64, iTextSharp.text.Color.LIGHT_GRAY);
+                iTextSharp.text.Font tiltFont = iTextSharp.text.FontFactory.GetFont(FontFamily, 64, iTextSharp.text.BaseColor.LightGray);
                 iTextSharp.text.Rectangle pageSize = document.PageSize;
 
                 PdfContentByte pdfData = writer.DirectContentUnder;
@@ -456,7 +456,7 @@ namespace RALRITEC.Services
             cell.Colspan = 4;
             cell.BorderWidthTop = 1.2F;
             cell.Border = PdfPCell.TOP_BORDER;
-            cell.BorderColor = Color.GRAY;
+            cell.BorderColor = BaseColor.Gray;
             cell.PaddingBottom = 4;
             cell.VerticalAlignment = Element.ALIGN_CENTER;
             mainTable.AddCell(cell);

@@ -1,7 +1,6 @@
 using RALRITEC.Models;
 using RALRITEC.Resources;
 using RALRITEC.Services;
-using RALRITEC.Util;
 using System.ComponentModel;
 using System.Windows.Threading;
 

@@ -1,7 +1,6 @@
 using GalaSoft.MvvmLight.Messaging;
 using Microsoft.Win32;
 using RALRITEC.Commands;
-using RALRITEC.Messages;
 using RALRITEC.Models;
 using RALRITEC.Resources;
 using RALRITEC.Services;
