@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -152,12 +151,40 @@ namespace RALRITEC.Tests
         }
 
         [Fact]
+        public void OfficialWizardPagesLetTheUserOnOnlyWhenTheirStepIsDone()
+        {
+            ViewModelTests.UseExistingReportFolders();
+            var source = Connect();
+            // The wizard itself can't load under Mono (its general run page holds a
+            // WindowsFormsHost), so its official pages are built on one record as it builds them.
+            var record = new MeasurementRecord(MeasurementMode.Official);
+            var setup = new MeasurementSetupViewModel(record, source, null);
+            var ready = new MeasurementReadyViewModel(record, source, null);
+            var run = new MeasurementRunViewModel(record, source, null);
+
+            setup.MachineMake = "Make";
+            setup.MachineModel = "Model";
+            setup.MachineOperator = "Ann";
+            setup.MachineId = "Truck 7";
+            Assert.False(setup.IsValid());
+            setup.EngineId = "E-1";
+            Assert.True(setup.IsValid());
+
+            Assert.True(ready.IsValid());
+            Assert.Equal(MeasurementStatus.Ready, run.MeasurementStatus);
+            Assert.Equal(TimeSpan.FromSeconds(40), run.MeasurementDuration);
+            Assert.False(run.IsValid());
+
+            instrument.Stop();
+            Assert.False(source.ConnectToDevice("127.0.0.1", instrument.Port));
+            Assert.False(setup.IsValid());
+            Assert.False(ready.IsValid());
+        }
+
+        [Fact]
         public void DiagnosticsListsTheLocalizedRowsAndFlagsLowPressure()
         {
-            // Report folders already set keep the view model from creating them.
-            string dir = Path.GetTempPath();
-            Properties.Settings.Default.OfficialReportDirectory = dir;
-            Properties.Settings.Default.GeneralMeasurementsDirectory = dir;
+            ViewModelTests.UseExistingReportFolders();
             instrument.AmbientPressure = 85.9f;
             var source = Connect();
 
