@@ -4,6 +4,10 @@ using Xunit;
 
 using Settings = RALRITEC.Properties.Settings;
 
+// Mono's settings provider isn't safe when two threads load Settings.Default at once, and the
+// tests share those settings: they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace RALRITEC.Tests
 {
     public class ViewModelTests
