@@ -1,4 +1,3 @@
-using System;
 using System.Windows;
 using GalaSoft.MvvmLight.Messaging;
 using RALRITEC.ViewModels;
@@ -24,10 +23,8 @@ namespace RALRITEC
             };
         }
 
-        protected override void OnClosed(EventArgs e)
+        private void Window_Closed(object sender, System.EventArgs e)
         {
-            base.OnClosed(e);
-
             // The wizard sends this itself when it asks to close; a window closed by the user
             // tells the measurement view models here.
             if (!closeRequested)

@@ -60,11 +60,6 @@ namespace RALRITEC.Services
         /// </summary>
         public int Write(string text, int msTimeout)
         {
-            if (socket == null)
-            {
-                LastError = Resources.Strings.T_No_response_from_instrument;
-                return 0;
-            }
             try
             {
                 socket.SendTimeout = msTimeout;
@@ -84,11 +79,6 @@ namespace RALRITEC.Services
         public int Read(out string text, int msTimeout)
         {
             text = string.Empty;
-            if (socket == null)
-            {
-                LastError = Resources.Strings.T_No_response_from_instrument;
-                return -1;
-            }
             try
             {
                 if (!socket.Poll(msTimeout * 1000, SelectMode.SelectRead))

@@ -28,18 +28,10 @@ namespace RALRITEC.Services
 
         private static string FirstPhysicalAddress()
         {
-            try
-            {
-                var adapter = NetworkInterface.GetAllNetworkInterfaces()
-                    .Where(ni => ni.NetworkInterfaceType != NetworkInterfaceType.Loopback)
-                    .Select(ni => ni.GetPhysicalAddress().ToString())
-                    .FirstOrDefault(address => !string.IsNullOrEmpty(address));
-                return adapter ?? string.Empty;
-            }
-            catch (NetworkInformationException)
-            {
-                return string.Empty;
-            }
+            return NetworkInterface.GetAllNetworkInterfaces()
+                .Where(ni => ni.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+                .Select(ni => ni.GetPhysicalAddress().ToString())
+                .FirstOrDefault(address => !string.IsNullOrEmpty(address));
         }
 
         private static string GetHash(string identifiers)

@@ -55,11 +55,10 @@ namespace RALRITEC.Services
             sb.AppendLine();
             sb.AppendLine(Line(Strings.T_seconds_abbrev, Strings.T_Concentration));
 
-            float[] data = record.ConcentrationData ?? new float[0];
-            int rate = record.DataRate > 0 ? record.DataRate : 1;
+            float[] data = record.ConcentrationData;
             for (int i = 0; i < data.Length; i++)
             {
-                sb.AppendLine(string.Format(ci, "{0},{1}", (double)i / rate, data[i]));
+                sb.AppendLine(string.Format(ci, "{0},{1}", (double)i / record.DataRate, data[i]));
             }
             return sb.ToString();
         }

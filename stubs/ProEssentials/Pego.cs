@@ -68,11 +68,6 @@ namespace Gigasoft.ProEssentials
             base.Dispose(disposing);
         }
 
-        internal void RaiseZoomOut()
-        {
-            PeZoomOut?.Invoke(this, EventArgs.Empty);
-        }
-
         public class FunctionGroup
         {
             private readonly Pego owner;
@@ -80,7 +75,7 @@ namespace Gigasoft.ProEssentials
             public void Reset() { owner.PropertyValues.Clear(); }
             public void Reinitialize() { owner.Invalidate(); }
             public void ReinitializeResetImage() { owner.Invalidate(); }
-            public void UndoZoom() { owner.RaiseZoomOut(); }
+            public void UndoZoom() { owner.PeZoomOut?.Invoke(owner, EventArgs.Empty); }
         }
 
         public class ConfigureGroup

@@ -41,13 +41,22 @@ namespace RALRITEC.Tests
             }
         }
 
-        [Fact]
-        public void ConnectingWhereNothingListensThrowsWithTheReason()
+        /// <summary>
+        /// A port on 127.0.0.1 where nothing listens.
+        /// </summary>
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
+            return port;
+        }
+
+        [Fact]
+        public void ConnectingWhereNothingListensThrowsWithTheReason()
+        {
+            int port = FreePort();
 
             var e = Assert.Throws<ClientSocketException>(() => new ClientSocket("127.0.0.1", port));
             Assert.Contains(port.ToString(), e.Message);

@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using Instrument;
 using RALRITEC.Models;
 using RALRITEC.Resources;
@@ -67,10 +65,7 @@ namespace RALRITEC.Tests
         [Fact]
         public void ConnectingWhereNothingListensLeavesTheDeviceNotFound()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            int port = ClientSocketTests.FreePort();
 
             var source = new RALRITECMeasurementDataSource("127.0.0.1", port);
 
