@@ -1,5 +1,5 @@
+using System.ComponentModel;
 using System.Windows;
-using GalaSoft.MvvmLight.Messaging;
 using RALRITEC.ViewModels;
 
 namespace RALRITEC
@@ -23,12 +23,17 @@ namespace RALRITEC
             };
         }
 
-        private void Window_Closed(object sender, System.EventArgs e)
+        private void Window_Closing(object sender, CancelEventArgs e)
         {
-            // The wizard sends this itself when it asks to close; a window closed by the user
-            // tells the measurement view models here.
-            if (!closeRequested)
-                Messenger.Default.Send(new MeasurementWindowClosing());
+            // The title bar's close acts as Cancel: it is refused while Cancel is disabled, and
+            // otherwise the wizard closes the window through RequestClose. Close can't be called
+            // while the window is closing, so Cancel runs after this handler.
+            if (closeRequested)
+                return;
+            e.Cancel = true;
+            var vm = (MeasurementWizardViewModel)DataContext;
+            if (vm.CancelCommand.CanExecute(null))
+                Dispatcher.BeginInvoke(new System.Action(() => vm.CancelCommand.Execute(null)));
         }
     }
 }

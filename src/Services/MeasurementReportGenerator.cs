@@ -445,7 +445,7 @@ namespace RALRITEC.Services
             iTextSharp.text.Chunk title = new iTextSharp.text.Chunk(Strings.T_Ambient_Conditions + ":", ambientIF);
             // "#;;0" prints humidity as a whole number. Its third section makes zero print as "0",
             // where "#" alone would print nothing. For example, 21.34 °C, 101.25 kPa and 45.6 %
-            // give "21.3 °C,  101.3 kPa,  46 %".
+            // give "21.3 °C,  101.3 kPa,  46 %RH".
             string conditions = string.Format(Infralution.Localization.Wpf.CultureManager.CurrentCulture, " {0:0.0} °C,  {1:0.0} kPa,  {2:#;;0} %{3}",
                 mr.AmbientTemperature, mr.AmbientPressure, mr.AmbientHumidity, Strings.T_RH);
             Chunk values = new iTextSharp.text.Chunk(conditions, test);

@@ -442,9 +442,9 @@ namespace RALRITEC.Services
 
                         if (concrecs.Count < mRecord.NumValues)
                         {
-                            if (this.device.Receive(out response, 2000) == 0)
+                            if (this.device.Receive(out response, 2000) <= 0)
                             {
-                                // timed out
+                                // timed out or connection lost
                                 ready = true;
                             }
                             else
@@ -757,7 +757,7 @@ namespace RALRITEC.Services
                 {
                     ready = true;
                 }
-                else if (this.device.Receive(out response, 2000) == 0)
+                else if (this.device.Receive(out response, 2000) <= 0)
                 {
                     ready = true;
                     stringBuffer.Remove(0, stringBuffer.Length);

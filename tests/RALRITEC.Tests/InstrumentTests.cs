@@ -1,5 +1,10 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using Instrument;
 using RALRITEC.Models;
 using RALRITEC.Resources;
@@ -105,6 +110,40 @@ namespace RALRITEC.Tests
             Assert.False(source.ReadMeasurementRecord(3, out none));
             Assert.Equal(Strings.T_Command_failed, source.GetLastError());
             source.Disconnect();
+        }
+
+        [Fact]
+        public async Task ReadMeasurementRecordFailsWhenTheInstrumentDropsTheConnectionMidReply()
+        {
+            RecordRun(10);
+            // Answers as the stand-in does, but sends half of the record and closes.
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            new Thread(() =>
+            {
+                using (TcpClient client = listener.AcceptTcpClient())
+                using (var reader = new System.IO.StreamReader(client.GetStream(), Encoding.ASCII))
+                {
+                    string command;
+                    while ((command = reader.ReadLine()) != null)
+                    {
+                        string reply = instrument.Answer(command);
+                        if (command.StartsWith("DBRDRECORDI"))
+                            reply = reply.Substring(0, reply.Length / 2);
+                        byte[] bytes = Encoding.ASCII.GetBytes(reply);
+                        client.GetStream().Write(bytes, 0, bytes.Length);
+                        if (command.StartsWith("DBRDRECORDI"))
+                            break;
+                    }
+                }
+            }) { IsBackground = true }.Start();
+            var source = new RALRITECMeasurementDataSource("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+            listener.Stop();
+
+            var read = Task.Run(() => { MeasurementRecord record; return source.ReadMeasurementRecord(1, out record); });
+
+            Assert.Same(read, await Task.WhenAny(read, Task.Delay(10000)));
+            Assert.False(await read);
         }
 
         [Fact]
