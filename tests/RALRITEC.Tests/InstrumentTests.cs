@@ -128,11 +128,12 @@ namespace RALRITEC.Tests
                     while ((command = reader.ReadLine()) != null)
                     {
                         string reply = instrument.Answer(command);
-                        if (command.StartsWith("DBRDRECORDI"))
+                        bool dropping = command.StartsWith("DBRDRECORDI");
+                        if (dropping)
                             reply = reply.Substring(0, reply.Length / 2);
                         byte[] bytes = Encoding.ASCII.GetBytes(reply);
                         client.GetStream().Write(bytes, 0, bytes.Length);
-                        if (command.StartsWith("DBRDRECORDI"))
+                        if (dropping)
                             break;
                     }
                 }
