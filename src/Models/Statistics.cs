@@ -97,7 +97,7 @@ namespace RALRITEC.Models
 
             double diffmeansquares = 0.0F;
             int grade = 0;
-            for (int i = 0; i < count; ++i)
+            for (int i = startIndex; i < startIndex + count; ++i)
             {
                 // Negative samples are skipped and do not count toward the divisor.
                 if (values[i] >= 0.0F)

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Windows;
 using System.IO;
+using System.Net;
 using System.Diagnostics;
 using System.Security.Principal;
 using System.Security;
@@ -57,7 +58,7 @@ namespace RALRITEC.Services
                 return false;
 
             // read existing pdf
-            PdfReader pdfReader = new PdfReader(_reportPathname, Encoding.UTF8.GetBytes(_ownerPW.ToString()));
+            PdfReader pdfReader = new PdfReader(_reportPathname, Encoding.UTF8.GetBytes(new NetworkCredential(string.Empty, _ownerPW).Password));
             // The stamped document goes to memory and is copied over the report only after the
             // reader is closed, so the file is never written while it is still being read.
             using (MemoryStream ms = new MemoryStream())
@@ -65,13 +66,12 @@ namespace RALRITEC.Services
                 PdfStamper stamper = new PdfStamper(pdfReader, ms);
                 // The stamped output is re-encrypted with no user password, so it still opens
                 // without one. The owner password stays the same.
-                stamper.SetEncryption(null, Encoding.UTF8.GetBytes(_ownerPW.ToString()), 2052, 2);
+                stamper.SetEncryption(null, Encoding.UTF8.GetBytes(new NetworkCredential(string.Empty, _ownerPW).Password), 2052, 2);
 
                 iTextSharp.text.Rectangle pageRectangle = pdfReader.GetPageSizeWithRotation(1);
                 // Under-content puts the watermark behind the existing report text instead of
-                // covering it.
+                // covering it. ShowTextAligned opens and closes its own text object there.
                 PdfContentByte pdfData = stamper.GetUnderContent(1);
-                pdfData.BeginText();
                 BaseFont bf = BaseFont.CreateFont(FontFamily, BaseFont.CP1252, BaseFont.NOT_EMBEDDED);
                 iTextSharp.text.Font font = FontFactory.GetFont(FontFamily, 64, iTextSharp.text.BaseColor.LightGray);
 
@@ -81,7 +81,6 @@ namespace RALRITEC.Services
 
                 // The text is centred on the page midpoint and rotated by theta around it.
                 ColumnText.ShowTextAligned(pdfData, Element.ALIGN_CENTER, new Phrase(watermark, font), pageRectangle.Width / 2, pageRectangle.Height / 2, theta);
-                pdfData.EndText();
                 stamper.FormFlattening = true;
                 stamper.Close();
                 pdfReader.Close();
@@ -90,13 +89,14 @@ namespace RALRITEC.Services
                 byte[] bytes = ms.ToArray();
                 try
                 {
-                    FileStream fs = File.OpenWrite(_reportPathname);
-                    fs.Write(bytes, 0, bytes.Length);
-                    fs.Close();
+                    using (FileStream fs = File.Create(_reportPathname))
+                    {
+                        fs.Write(bytes, 0, bytes.Length);
+                    }
                 }
                 catch (Exception ex)
                 {
-                    System.Diagnostics.Trace.WriteLine("AddWatermark(): Exception from File.OpenWrite: " + ex.Message);
+                    System.Diagnostics.Trace.WriteLine("AddWatermark(): Exception from File.Create: " + ex.Message);
                 }
             }
 
@@ -131,8 +131,9 @@ namespace RALRITEC.Services
                     FileName = reportName,
                     WindowStyle = ProcessWindowStyle.Hidden
                 };
-                printProcess.Start();
-                if (!printProcess.HasExited)
+                // Start returns false when the file goes to a viewer already running, and then
+                // there is no process to wait for.
+                if (printProcess.Start() && !printProcess.HasExited)
                 {
                     printProcess.WaitForExit(10000);
                 }
@@ -173,7 +174,7 @@ namespace RALRITEC.Services
                 PdfWriter writer = PdfWriter.GetInstance(document, fileStream);
                 // With a null user password anyone can open the file, but only printing is allowed
                 // without the owner password. Encryption must be set before document.Open.
-                writer.SetEncryption(null, Encoding.UTF8.GetBytes(_ownerPW.ToString()), PdfWriter.ALLOW_PRINTING, PdfWriter.ENCRYPTION_AES_128);
+                writer.SetEncryption(null, Encoding.UTF8.GetBytes(new NetworkCredential(string.Empty, _ownerPW).Password), PdfWriter.ALLOW_PRINTING, PdfWriter.ENCRYPTION_AES_128);
                 // The viewer hides its toolbar and fits the page to the window when the file
                 // opens.
                 int userAccess = PdfWriter.HideToolbar | PdfWriter.FitWindow;

@@ -68,6 +68,7 @@ namespace RALRITEC.Services
         private System.Timers.Timer sampleTimer;
         private int elapsedTimer;
         private readonly object samplingLock = new object();
+        private readonly object deviceLock = new object();
         private bool isSampling;
         private int sampleLength;
         private Dispatcher dispatcher;
@@ -318,7 +319,12 @@ namespace RALRITEC.Services
         /// <returns></returns>
         public bool StopMeasurement(bool abort = false)
         {
-            this.StopSampleTimer();
+            // Sampling ends with the timer, so a tick already running doesn't restart it.
+            lock (this.samplingLock)
+            {
+                this.isSampling = false;
+                this.StopSampleTimer();
+            }
             bool ok = true;
             string response;
             if (!this.DoCommand(StopSample, out response))
@@ -364,8 +370,7 @@ namespace RALRITEC.Services
         {
             string command = string.Format("{0} {1}", DeleteSampleRecord, recordId);
             string response;
-            this.DoCommand(command, out response);
-            return true;
+            return this.DoCommand(command, out response);
         }
 
         /// <summary>
@@ -551,27 +556,32 @@ namespace RALRITEC.Services
             string cmdLF = command + CRLF;
             bool ready = false;
             int retryCount = 0;
-            while (!ready)
+            // One command and its reply at a time: the sample timer and the UI thread share the
+            // link.
+            lock (this.deviceLock)
             {
-                // A reply that contains "ERROR" counts as a failure even though it arrived. With
-                // retry set, a command is sent at most twice, each time with a 2 s timeout.
-                // Without retry, it is sent once.
-                if ((ret = this.device.SendAndReceive(cmdLF, out response, 2000)) && response.Contains("ERROR"))
+                while (!ready)
                 {
-                    this.device.LastError = string.Format("{0} ({1})", Strings.T_Command_failed, cmdLF);
-                    ret = false;
-                }
-
-                ready = ret;
-                if (!ret)
-                {
-                    if (!retry)
+                    // A reply that contains "ERROR" counts as a failure even though it arrived. With
+                    // retry set, a command is sent at most twice, each time with a 2 s timeout.
+                    // Without retry, it is sent once.
+                    if ((ret = this.device.SendAndReceive(cmdLF, out response, 2000)) && response.Contains("ERROR"))
                     {
-                        ready = true;
+                        this.device.LastError = string.Format("{0} ({1})", Strings.T_Command_failed, cmdLF);
+                        ret = false;
                     }
-                    else if (++retryCount >= 2)
+
+                    ready = ret;
+                    if (!ret)
                     {
-                        ready = true;
+                        if (!retry)
+                        {
+                            ready = true;
+                        }
+                        else if (++retryCount >= 2)
+                        {
+                            ready = true;
+                        }
                     }
                 }
             }
@@ -667,9 +677,12 @@ namespace RALRITEC.Services
         /// </summary>
         private void StopSampleTimer()
         {
-            this.sampleTimer.Stop();
-            this.sampleTimer.Dispose();
-            this.sampleTimer = null;
+            if (this.sampleTimer != null)
+            {
+                this.sampleTimer.Stop();
+                this.sampleTimer.Dispose();
+                this.sampleTimer = null;
+            }
         }
 
         /// <summary>
@@ -683,7 +696,7 @@ namespace RALRITEC.Services
             // ticks never overlap. Each tick's work, which may include several 2 s receive
             // timeouts, delays the next tick. elapsedTimer therefore counts ticks, not seconds.
             // For example, a tick that waits out one timeout starts the next one about 3 s later.
-            this.sampleTimer.Stop();
+            ((System.Timers.Timer)sender).Stop();
 
             // Count elapsed time
             ++this.elapsedTimer;
@@ -727,10 +740,13 @@ namespace RALRITEC.Services
                 }
             }
 
-            if (this.isSampling)
+            lock (this.samplingLock)
             {
-                this.sampleTimer.Interval = TimerInterval;
-                this.sampleTimer.Start();
+                if (this.isSampling)
+                {
+                    this.sampleTimer.Interval = TimerInterval;
+                    this.sampleTimer.Start();
+                }
             }
         }
 
@@ -742,29 +758,34 @@ namespace RALRITEC.Services
         {
             SampleDataPacket s = null;
             string response;
-            if (!this.DoCommand(ReadRTData, out response))
-            {
-                return false;
-            }
-
-            StringBuilder stringBuffer = new StringBuilder(response);
+            StringBuilder stringBuffer = new StringBuilder();
             bool ready = false;
-
-            // First complete the packet read
-            while (!ready)
+            // The whole reply is read before another command can use the link.
+            lock (this.deviceLock)
             {
-                if (stringBuffer.ToString().EndsWith(EndData))
+                if (!this.DoCommand(ReadRTData, out response))
                 {
-                    ready = true;
+                    return false;
                 }
-                else if (this.device.Receive(out response, 2000) <= 0)
+
+                stringBuffer.Append(response);
+
+                // First complete the packet read
+                while (!ready)
                 {
-                    ready = true;
-                    stringBuffer.Remove(0, stringBuffer.Length);
-                }
-                else
-                {
-                    stringBuffer.Append(response);
+                    if (stringBuffer.ToString().EndsWith(EndData))
+                    {
+                        ready = true;
+                    }
+                    else if (this.device.Receive(out response, 2000) <= 0)
+                    {
+                        ready = true;
+                        stringBuffer.Remove(0, stringBuffer.Length);
+                    }
+                    else
+                    {
+                        stringBuffer.Append(response);
+                    }
                 }
             }
 
@@ -980,14 +1001,15 @@ namespace RALRITEC.Services
         {
             string hdr = string.Empty;
             // The header runs from the start of the buffer through the "N=" line, excluding that
-            // line's CRLF. If "N=" is not found, or is found at position 0, the result is an empty
-            // header.
+            // line's CRLF. If "N=" or that CRLF is not found, or "N=" is at position 0, the result
+            // is an empty header.
             int index = buffer.IndexOf("N=");
             if (index > 0)
             {
                 // Found the header - copy the record
                 int endIndex = buffer.IndexOf(CRLF, index);
-                hdr = buffer.Substring(0, endIndex);
+                if (endIndex > 0)
+                    hdr = buffer.Substring(0, endIndex);
             }
             return hdr;
         }

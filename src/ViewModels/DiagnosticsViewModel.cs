@@ -85,7 +85,7 @@ namespace RALRITEC.ViewModels
                 new DiagnosticsData((uint)DeviceErrors.NoError, Strings.T_degree_C, Strings.T_Ambient_Temperature, "0.0;", -10.0, 40.0) },
             { "Ambient Humidity",
                 new DiagnosticsData((uint)DeviceErrors.NoError, Strings.T_percent_symbol, Strings.T_Ambient_Humidity, "#;;0", 10.0, 85.0) },
-            { "AvailableFlashMemory",
+            { "Available Flash Memory",
                 new DiagnosticsData((uint)DeviceErrors.NoError, Strings.T_percent_symbol, Strings.T_Available_Flash_Memory, "#;;0") }
         };
 

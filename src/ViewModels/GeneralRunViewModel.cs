@@ -419,6 +419,7 @@ namespace RALRITEC.ViewModels
             InitializeGraph();
             if (!CheckAvailableMemory(measurement.Duration))
             {
+                StartStatusTimer();
                 return;
             }
 
@@ -437,6 +438,11 @@ namespace RALRITEC.ViewModels
             }
             else
             {
+                // No run started, so nothing will detach the handlers or resume status polling.
+                provider.MeasurementDataArrived -= Provider_MeasurementArrived;
+                provider.MeasurementComplete -= Provider_MeasurementComplete;
+                StartStatusTimer();
+
                 // Display any error info
                 string msg = String.Format("{0}:{1}", Strings.T_Unable_to_start_the_measurement, provider.GetLastError());
                 dialogService.MessageBoxShow(msg);
@@ -555,7 +561,13 @@ namespace RALRITEC.ViewModels
                     IsWorkerBusy = false;
                     MeasurementStatus = MeasurementStatus.Complete;
 
-                    if (numFiles > 0)
+                    if (ea.Error != null)
+                    {
+                        // DoSaveMeasurement threw before it could resume status polling.
+                        StartStatusTimer();
+                        dialogService.MessageBoxShow(string.Format("{0}. Error = {1}", Strings.T_Unable_to_read_measurement_records, ea.Error.Message));
+                    }
+                    else if (numFiles > 0)
                     {
                         // Notify user of measurement saved
                         string msg = String.Format("{0} {1}.", Strings.T_Measurement_data_saved_to, GeneralReportsDirectory);

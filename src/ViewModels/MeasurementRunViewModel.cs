@@ -186,6 +186,10 @@ namespace RALRITEC.ViewModels
             }
             else
             {
+                // No run started, so the handlers are detached here, as completion would.
+                provider.MeasurementDataArrived -= new Action<SampleDataPacket>(Provider_MeasurementArrived);
+                provider.MeasurementComplete -= new Action<bool>(Provider_MeasurementComplete);
+
                 string msg;
                 // When the start fails, a reconnect attempt decides between a connection message
                 // and the provider's last error.
@@ -285,7 +289,7 @@ namespace RALRITEC.ViewModels
 
             if (success)
             {
-                CreateMeasurementReport();
+                bool reportCreated = CreateMeasurementReport();
 
                 if (IsConformanceMode)
                 {
@@ -295,9 +299,12 @@ namespace RALRITEC.ViewModels
                     exporter.Export(mra, OfficialReportsDirectory);
                 }
 
-                // The report and the optional export are written before the instrument's copy of
-                // the record is deleted.
-                provider.DeleteMeasurementRecord(measurement.RecordId);
+                // The instrument's copy of the record is deleted only once the report is written,
+                // after the optional export.
+                if (reportCreated)
+                {
+                    provider.DeleteMeasurementRecord(measurement.RecordId);
+                }
 
                 DisplayName = Strings.T_Official_Measurement_Complete;
                 CommunicationErrorMsg = string.Empty;

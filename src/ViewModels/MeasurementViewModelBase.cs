@@ -295,7 +295,7 @@ namespace RALRITEC.ViewModels
         }
         public int ElapsedSeconds
         {
-            get { return this._elapsedTime.Seconds; }
+            get { return (int)this._elapsedTime.TotalSeconds; }
         }
 
         public string CurrentValue
@@ -518,7 +518,9 @@ namespace RALRITEC.ViewModels
                     if (propertyName == "NumMeasurements")
                     {
                         // An empty or unparsable count returns before the model check, so its flag
-                        // keeps whatever value it had from the last pass.
+                        // is cleared first; a count that parses sets it again from the model.
+                        this.generalSetupProperties[propertyName] = false;
+                        ValidateGeneralSetupProperties();
                         if (string.IsNullOrEmpty(numMeasurements))
                         {
                             return Strings.T_Please_specify_the_number_of_measurements;
@@ -552,9 +554,9 @@ namespace RALRITEC.ViewModels
                 {
                     // Verify official setup properties...
                     string error = ((IDataErrorInfo)this.measurement)[propertyName];
-                    // Only names starting with "Machine" update the official flags. Other keys
-                    // keep their seeded value of true.
-                    if (propertyName.StartsWith("Machine"))
+                    // Only the machine and engine fields seeded in the constructor update the
+                    // official flags.
+                    if (this.officialSetupProperties.ContainsKey(propertyName))
                     {
                         this.officialSetupProperties[propertyName] = string.IsNullOrEmpty(error);
                         ValidateOfficialSetupProperties();

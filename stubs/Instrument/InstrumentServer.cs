@@ -308,7 +308,7 @@ namespace Instrument
                 new KeyValuePair<string, double>("Ambient Pressure", AmbientPressure),
                 new KeyValuePair<string, double>("Ambient Temperature", AmbientTemperature),
                 new KeyValuePair<string, double>("Ambient Humidity", AmbientHumidity),
-                new KeyValuePair<string, double>("AvailableFlashMemory", freeMemory)
+                new KeyValuePair<string, double>("Available Flash Memory", freeMemory)
             };
             var sb = new StringBuilder();
             foreach (var row in rows)

@@ -112,11 +112,14 @@ namespace RALRITEC.Tests
             source.Disconnect();
         }
 
-        [Fact]
-        public async Task ReadMeasurementRecordFailsWhenTheInstrumentDropsTheConnectionMidReply()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task ReadMeasurementRecordFailsWhenTheInstrumentDropsTheConnectionMidReply(bool beforeTheCountLineEnds)
         {
             RecordRun(10);
-            // Answers as the stand-in does, but sends half of the record and closes.
+            // Answers as the stand-in does, but sends half of the record, or its header up to the
+            // end of the count line, and closes.
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             new Thread(() =>
@@ -130,7 +133,7 @@ namespace RALRITEC.Tests
                         string reply = instrument.Answer(command);
                         bool dropping = command.StartsWith("DBRDRECORDI");
                         if (dropping)
-                            reply = reply.Substring(0, reply.Length / 2);
+                            reply = reply.Substring(0, beforeTheCountLineEnds ? reply.IndexOf("\r\n", reply.IndexOf("N=")) : reply.Length / 2);
                         byte[] bytes = Encoding.ASCII.GetBytes(reply);
                         client.GetStream().Write(bytes, 0, bytes.Length);
                         if (dropping)
@@ -145,6 +148,48 @@ namespace RALRITEC.Tests
 
             Assert.Same(read, await Task.WhenAny(read, Task.Delay(10000)));
             Assert.False(await read);
+        }
+
+        [Fact]
+        public void StopMeasurementWorksWithoutARunAndWaitsForTheReadingInProgress()
+        {
+            var midReply = new ManualResetEventSlim();
+            bool commandArrivedMidReply = false;
+            // Answers as the stand-in does, but leaves the instrument idle, so no status change
+            // reaches Dispatcher.Invoke, and sends the first reading's reply in two halves a
+            // second apart.
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            new Thread(() =>
+            {
+                using (TcpClient client = listener.AcceptTcpClient())
+                using (var reader = new System.IO.StreamReader(client.GetStream(), Encoding.ASCII))
+                {
+                    string command;
+                    while ((command = reader.ReadLine()) != null)
+                    {
+                        byte[] reply = Encoding.ASCII.GetBytes(command == "MSTART" ? "OK\r\n" : instrument.Answer(command));
+                        int first = command == "RDRTDATA" && !midReply.IsSet ? reply.Length / 2 : reply.Length;
+                        client.GetStream().Write(reply, 0, first);
+                        if (first == reply.Length)
+                            continue;
+                        midReply.Set();
+                        Thread.Sleep(1000);
+                        commandArrivedMidReply = client.Available > 0;
+                        client.GetStream().Write(reply, first, reply.Length - first);
+                    }
+                }
+            }) { IsBackground = true }.Start();
+            var source = new RALRITECMeasurementDataSource("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+            listener.Stop();
+
+            Assert.True(source.StopMeasurement());
+            Assert.True(source.StartMeasurement(10, 40, MeasurementMode.QUICK));
+            Assert.True(midReply.Wait(10000));
+            Assert.True(source.StopMeasurement());
+            Assert.False(commandArrivedMidReply);
+            Assert.True(source.StopMeasurement());
+            source.Disconnect();
         }
 
         [Fact]

@@ -23,9 +23,10 @@ namespace RALRITEC.Tests
         }
 
         [Fact]
-        public void StandardDeviationSkipsNegativeReadingsAndNeedsTwoSamples()
+        public void StandardDeviationUsesTheSelectedRangeSkipsNegativeReadingsAndNeedsTwoSamples()
         {
             Assert.Equal(2m, Statistics.StandardDeviation(new float[] { 2, 4, 6 }, 4m));
+            Assert.Equal(2m, Statistics.StandardDeviation(new float[] { 100, 2, 4, 6 }, 1, 3, 4m));
             Assert.Equal(2m, Statistics.StandardDeviation(new float[] { 2, -9999, 4, 6 }, 4m));
             Assert.Equal(-0.1m, Statistics.StandardDeviation(new float[] { 2 }, 2m));
         }
