@@ -39,6 +39,30 @@ namespace RALRITEC.Tests
             return new RALRITECMeasurementDataSource("127.0.0.1", instrument.Port);
         }
 
+        /// <summary>
+        /// Connects through a one-client listener that hands each command line to answer, which
+        /// writes the reply and returns false to close the connection.
+        /// </summary>
+        private static RALRITECMeasurementDataSource ConnectThrough(Func<string, TcpClient, bool> answer)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            new Thread(() =>
+            {
+                using (TcpClient client = listener.AcceptTcpClient())
+                using (var reader = new System.IO.StreamReader(client.GetStream(), Encoding.ASCII))
+                {
+                    string command;
+                    while ((command = reader.ReadLine()) != null && answer(command, client))
+                    {
+                    }
+                }
+            }) { IsBackground = true }.Start();
+            var source = new RALRITECMeasurementDataSource("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+            listener.Stop();
+            return source;
+        }
+
         /// <summary>A run of the given length at ten readings a second, stored by the stand-in.</summary>
         private void RecordRun(int seconds)
         {
@@ -120,29 +144,16 @@ namespace RALRITEC.Tests
             RecordRun(10);
             // Answers as the stand-in does, but sends half of the record, or its header up to the
             // end of the count line, and closes.
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            new Thread(() =>
+            var source = ConnectThrough((command, client) =>
             {
-                using (TcpClient client = listener.AcceptTcpClient())
-                using (var reader = new System.IO.StreamReader(client.GetStream(), Encoding.ASCII))
-                {
-                    string command;
-                    while ((command = reader.ReadLine()) != null)
-                    {
-                        string reply = instrument.Answer(command);
-                        bool dropping = command.StartsWith("DBRDRECORDI");
-                        if (dropping)
-                            reply = reply.Substring(0, beforeTheCountLineEnds ? reply.IndexOf("\r\n", reply.IndexOf("N=")) : reply.Length / 2);
-                        byte[] bytes = Encoding.ASCII.GetBytes(reply);
-                        client.GetStream().Write(bytes, 0, bytes.Length);
-                        if (dropping)
-                            break;
-                    }
-                }
-            }) { IsBackground = true }.Start();
-            var source = new RALRITECMeasurementDataSource("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
-            listener.Stop();
+                string reply = instrument.Answer(command);
+                bool dropping = command.StartsWith("DBRDRECORDI");
+                if (dropping)
+                    reply = reply.Substring(0, beforeTheCountLineEnds ? reply.IndexOf("\r\n", reply.IndexOf("N=")) : reply.Length / 2);
+                byte[] bytes = Encoding.ASCII.GetBytes(reply);
+                client.GetStream().Write(bytes, 0, bytes.Length);
+                return !dropping;
+            });
 
             var read = Task.Run(() => { MeasurementRecord record; return source.ReadMeasurementRecord(1, out record); });
 
@@ -158,30 +169,20 @@ namespace RALRITEC.Tests
             // Answers as the stand-in does, but leaves the instrument idle, so no status change
             // reaches Dispatcher.Invoke, and sends the first reading's reply in two halves a
             // second apart.
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            new Thread(() =>
+            var source = ConnectThrough((command, client) =>
             {
-                using (TcpClient client = listener.AcceptTcpClient())
-                using (var reader = new System.IO.StreamReader(client.GetStream(), Encoding.ASCII))
+                byte[] reply = Encoding.ASCII.GetBytes(command == "MSTART" ? "OK\r\n" : instrument.Answer(command));
+                int first = command == "RDRTDATA" && !midReply.IsSet ? reply.Length / 2 : reply.Length;
+                client.GetStream().Write(reply, 0, first);
+                if (first < reply.Length)
                 {
-                    string command;
-                    while ((command = reader.ReadLine()) != null)
-                    {
-                        byte[] reply = Encoding.ASCII.GetBytes(command == "MSTART" ? "OK\r\n" : instrument.Answer(command));
-                        int first = command == "RDRTDATA" && !midReply.IsSet ? reply.Length / 2 : reply.Length;
-                        client.GetStream().Write(reply, 0, first);
-                        if (first == reply.Length)
-                            continue;
-                        midReply.Set();
-                        Thread.Sleep(1000);
-                        commandArrivedMidReply = client.Available > 0;
-                        client.GetStream().Write(reply, first, reply.Length - first);
-                    }
+                    midReply.Set();
+                    Thread.Sleep(1000);
+                    commandArrivedMidReply = client.Available > 0;
+                    client.GetStream().Write(reply, first, reply.Length - first);
                 }
-            }) { IsBackground = true }.Start();
-            var source = new RALRITECMeasurementDataSource("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
-            listener.Stop();
+                return true;
+            });
 
             Assert.True(source.StopMeasurement());
             Assert.True(source.StartMeasurement(10, 40, MeasurementMode.QUICK));
