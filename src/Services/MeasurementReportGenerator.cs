@@ -26,7 +26,7 @@ namespace RALRITEC.Services
     {
         const string FontFamily = "Helvetica";
         const float BorderWidth = 2.0F;
-        const uint StatusCalibrationPastDue = 0x400;
+        const uint StatusCalibrationPastDue = InstrumentStates.CalibrationDue;
         readonly string _reportPathname;
         readonly SecureString _ownerPW;
 
@@ -66,7 +66,7 @@ namespace RALRITEC.Services
                 PdfStamper stamper = new PdfStamper(pdfReader, ms);
                 // The stamped output is re-encrypted with no user password, so it still opens
                 // without one. The owner password stays the same.
-                stamper.SetEncryption(null, Encoding.UTF8.GetBytes(new NetworkCredential(string.Empty, _ownerPW).Password), 2052, 2);
+                stamper.SetEncryption(null, Encoding.UTF8.GetBytes(new NetworkCredential(string.Empty, _ownerPW).Password), PdfWriter.ALLOW_PRINTING, PdfWriter.ENCRYPTION_AES_128);
 
                 iTextSharp.text.Rectangle pageRectangle = pdfReader.GetPageSizeWithRotation(1);
                 // Under-content puts the watermark behind the existing report text instead of
@@ -246,7 +246,7 @@ namespace RALRITEC.Services
                 // section ended with a complete row.
                 cell.Border = PdfPCell.TOP_BORDER;
                 cell.BorderColor = BorderColor;
-                cell.BorderWidthTop = 2.0F;
+                cell.BorderWidthTop = BorderWidth;
                 cell.PaddingTop = 4;
                 cell.Colspan = 4;
                 cell.VerticalAlignment = Element.ALIGN_CENTER;
@@ -322,7 +322,7 @@ namespace RALRITEC.Services
             cell.Colspan = 4;
             cell.Border = PdfPCell.TOP_BORDER;
             cell.BorderColor = BorderColor;
-            cell.BorderWidthTop = 2.0F;
+            cell.BorderWidthTop = BorderWidth;
             cell.VerticalAlignment = Element.ALIGN_CENTER;
             cell.PaddingTop = 4;
             mainTable.AddCell(cell);
@@ -353,8 +353,8 @@ namespace RALRITEC.Services
             PdfPCell cell = new PdfPCell(new Phrase(Strings.T_Official_Measurement_uppercase, tf));
             cell.Colspan = 4;
             cell.Border = PdfPCell.TOP_BORDER + PdfPCell.BOTTOM_BORDER;
-            cell.BorderWidthBottom = 2.0F;
-            cell.BorderWidthTop = 2.0F;
+            cell.BorderWidthBottom = BorderWidth;
+            cell.BorderWidthTop = BorderWidth;
             cell.BorderColor = BorderColor;
             cell.PaddingTop = 4;
             cell.PaddingBottom = 4;

@@ -58,7 +58,7 @@ namespace RALRITEC.Services
         private const string EndData = "ENDDATA\r\n";
         private const int RecordHeaderLines = 12;
 
-        private const uint IgnoredDeviceErrors = 0x21050;
+        private const uint IgnoredDeviceErrors = InstrumentErrors.Ignored;
 
         #endregion
 
@@ -490,7 +490,7 @@ namespace RALRITEC.Services
         {
             string response;
             bool ret = false;
-            string command = string.Concat(DeleteDatabase, "\r\n");
+            string command = string.Concat(DeleteDatabase, CRLF);
             bool ready = false;
             int loops = 0;
             int maxloops = 30;
@@ -1226,7 +1226,7 @@ namespace RALRITEC.Services
                 // Model, serial and firmware must all answer for the device to count as found. The
                 // ID is optional, gets a retry, and a failure leaves it empty.
                 if (this.DoCommand(ReadDeviceID, out id, true))
-                    this.DeviceID = id.TrimEnd(new[] { '\r', '\n' });
+                    this.DeviceID = id.TrimEnd(trimChars);
             }
             else
             {

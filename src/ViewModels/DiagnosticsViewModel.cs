@@ -55,7 +55,7 @@ namespace RALRITEC.ViewModels
         /// Status bits that, like any device error, cause the last error to be fetched when the
         /// view opens.
         /// </summary>
-        private const uint StatusErrorMask = 0x60440u;
+        private const uint StatusErrorMask = InstrumentStates.NotReadyOrCalibration;
         private const string CRLF = "\r\n";
 
         // Diagnostic entries are listed in their order of appearance in the native diagnostics string.

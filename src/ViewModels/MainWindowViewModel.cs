@@ -184,16 +184,16 @@ namespace RALRITEC.ViewModels
       // and no previous error has been flagged
       if (mode == Models.MeasurementMode.Official)
       {
-        // The official mask 0x60440 differs from the general mask 0x60040 only by bit 0x400.
-        // General runs ignore that status bit and also skip the DeviceErrors check.
+        // The official mask differs from the general mask only by CalibrationDue. General runs
+        // ignore that status bit and also skip the DeviceErrors check.
         return dataProvider.DeviceFound &&
           dataProvider.DeviceErrors == 0 && // no device err
-          (dataProvider.DeviceStatus & 0x60440u) == 0; // not measuring, no configuration error  
+          (dataProvider.DeviceStatus & Models.InstrumentStates.NotReadyOrCalibration) == 0; // not measuring, no configuration error  
       }
       else
       {
         return dataProvider.DeviceFound && 
-          (dataProvider.DeviceStatus & 0x60040u) == 0;
+          (dataProvider.DeviceStatus & Models.InstrumentStates.NotReady) == 0;
       }
     }
 

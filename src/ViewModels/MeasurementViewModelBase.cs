@@ -78,7 +78,7 @@ namespace RALRITEC.ViewModels
                 // A device error count other than zero, or any status bit under this mask, fills
                 // ErrorsDetected with the device's last error. This check runs only once, at
                 // construction.
-                if (provider.DeviceErrors != 0 || (provider.DeviceStatus & 0x00060440) > 0)
+                if (provider.DeviceErrors != 0 || (provider.DeviceStatus & InstrumentStates.NotReadyOrCalibration) > 0)
                 {
                     this.ErrorsDetected = provider.GetLastError();
                 }
