@@ -72,8 +72,6 @@ namespace RALRITEC.Services
         private bool isSampling;
         private int sampleLength;
         private Dispatcher dispatcher;
-        private Action<SampleDataPacket> onMeasurementDataArrived;
-        private Action<bool> onMeasurementComplete;
         private int realTimeCommErrors = 0;
 
         #endregion
@@ -336,10 +334,10 @@ namespace RALRITEC.Services
             }
             // The test type is reset to 0 even when both stop attempts failed.
             this.SetTestMetric(0);
-            if (this.onMeasurementComplete != null)
+            if (this.MeasurementComplete != null)
             {
                 // Completion reports true unless the stop was an abort.
-                this.dispatcher.Invoke(this.onMeasurementComplete, !abort);
+                this.dispatcher.Invoke(this.MeasurementComplete, !abort);
             }
 
             lock (this.samplingLock)
@@ -712,9 +710,9 @@ namespace RALRITEC.Services
                     this.device.LastError = Strings.T_No_response_from_instrument;
                     mp.CommunicationError = this.device.LastError;
                     ++this.realTimeCommErrors;
-                    if (this.onMeasurementDataArrived != null)
+                    if (this.MeasurementDataArrived != null)
                     {
-                        this.dispatcher.Invoke(this.onMeasurementDataArrived, mp);
+                        this.dispatcher.Invoke(this.MeasurementDataArrived, mp);
                     }
                     // The elapsed-tick limit is checked only after a failed read. A silent device
                     // still ends the run once elapsedTimer reaches sampleLength, and completion
@@ -724,9 +722,9 @@ namespace RALRITEC.Services
                     {
                         // End of sampling time - stop sampling
                         this.SetTestMetric(0);
-                        if (this.onMeasurementComplete != null)
+                        if (this.MeasurementComplete != null)
                         {
-                            this.dispatcher.Invoke(this.onMeasurementComplete, false);
+                            this.dispatcher.Invoke(this.MeasurementComplete, false);
                         }
                         lock (this.samplingLock)
                         {
@@ -809,9 +807,9 @@ namespace RALRITEC.Services
 
                 if ((s = this.ParseRealTimeData(pktBuffer)) != null)
                 {
-                    if (this.onMeasurementDataArrived != null)
+                    if (this.MeasurementDataArrived != null)
                     {
-                        this.dispatcher.Invoke(this.onMeasurementDataArrived, s);
+                        this.dispatcher.Invoke(this.MeasurementDataArrived, s);
                     }
                     // Status and error bits are OR-ed into the stored values, so during a run they
                     // only accumulate. They are replaced only by GetDeviceStatus or cleared by
@@ -844,9 +842,9 @@ namespace RALRITEC.Services
                     this.isSampling = false;
                 }
                 this.SetTestMetric(0);
-                if (this.onMeasurementComplete != null)
+                if (this.MeasurementComplete != null)
                 {
-                    this.dispatcher.Invoke(this.onMeasurementComplete, true);
+                    this.dispatcher.Invoke(this.MeasurementComplete, true);
                 }
             }
             return ret;
@@ -1307,70 +1305,12 @@ namespace RALRITEC.Services
         /// <summary>
         /// Occurs when [measurement data arrived].
         /// </summary>
-        public event Action<SampleDataPacket> MeasurementDataArrived
-        {
-            // This is a lock-free compare-and-swap loop, so handlers added or removed from
-            // different threads are never lost while the timer thread reads the field.
-            add
-            {
-                Action<SampleDataPacket> current = this.onMeasurementDataArrived;
-                Action<SampleDataPacket> action;
-                do
-                {
-                    action = current;
-                    Action<SampleDataPacket> newAction =
-                        (Action<SampleDataPacket>)Delegate.Combine(action, value);
-                    current = Interlocked.CompareExchange<Action<SampleDataPacket>>(
-                        ref this.onMeasurementDataArrived, newAction, action);
-                } while (current != action);
-            }
-            remove
-            {
-                Action<SampleDataPacket> current = this.onMeasurementDataArrived;
-                Action<SampleDataPacket> action;
-                do
-                {
-                    action = current;
-                    Action<SampleDataPacket> newAction =
-                        (Action<SampleDataPacket>)Delegate.Remove(action, value);
-                    current = Interlocked.CompareExchange<Action<SampleDataPacket>>(
-                        ref this.onMeasurementDataArrived, newAction, action);
-                } while (current != action);
-            }
-        }
+        public event Action<SampleDataPacket> MeasurementDataArrived;
 
         /// <summary>
         /// Occurs when [measurement complete].
         /// </summary>
-        public event Action<bool> MeasurementComplete
-        {
-            // The same compare-and-swap pattern as MeasurementDataArrived is used for the
-            // completion handlers.
-            add
-            {
-                Action<bool> current = this.onMeasurementComplete;
-                Action<bool> action;
-                do
-                {
-                    action = current;
-                    Action<bool> newAction = (Action<bool>)Delegate.Combine(action, value);
-                    current = Interlocked.CompareExchange<Action<bool>>(
-                        ref this.onMeasurementComplete, newAction, action);
-                } while (current != action);
-            }
-            remove
-            {
-                Action<bool> current = this.onMeasurementComplete;
-                Action<bool> action;
-                do
-                {
-                    action = current;
-                    Action<bool> newAction = (Action<bool>)Delegate.Remove(action, value);
-                    current = Interlocked.CompareExchange<Action<bool>>(
-                        ref this.onMeasurementComplete, newAction, action);
-                } while (current != action);
-            }
-        }
+        public event Action<bool> MeasurementComplete;
 
         #endregion
 

@@ -525,7 +525,7 @@ namespace RALRITEC.ViewModels
             // with 10 saved the range is 8, 9, 10.
             firstRecordNum = (int)(numSavedRecords - numOfRecords) + 1;
 
-            if (((double)firstRecordNum + numOfRecords) <= 0)
+            if ((firstRecordNum + numOfRecords) <= 0)
             {
                 return;
             }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -111,9 +110,9 @@ namespace RALRITEC.ViewModels
             return s;
         }
 
-        public string Mean1Invalid { get { return ((IDataErrorInfo)measurement)["Mean1"]; } }
-        public string Mean2Invalid { get { return ((IDataErrorInfo)measurement)["Mean2"]; } }
-        public string Mean3Invalid { get { return ((IDataErrorInfo)measurement)["Mean3"]; } }
+        public string Mean1Invalid { get { return measurement["Mean1"]; } }
+        public string Mean2Invalid { get { return measurement["Mean2"]; } }
+        public string Mean3Invalid { get { return measurement["Mean3"]; } }
         public string Mean1 { get { return Mean(1); } }
         public string Mean2 { get { return Mean(2); } }
         public string Mean3 { get { return Mean(3); } }
@@ -172,8 +171,8 @@ namespace RALRITEC.ViewModels
 
             InitializeMeasurementValues();
 
-            provider.MeasurementDataArrived += new Action<SampleDataPacket>(Provider_MeasurementArrived);
-            provider.MeasurementComplete += new Action<bool>(Provider_MeasurementComplete);
+            provider.MeasurementDataArrived += Provider_MeasurementArrived;
+            provider.MeasurementComplete += Provider_MeasurementComplete;
 
             // Handlers are attached before starting so the first packets are not missed.
             if (provider.StartMeasurement(measurement.DataRate, measurement.Duration, MeasurementMode.Official))
@@ -187,8 +186,8 @@ namespace RALRITEC.ViewModels
             else
             {
                 // No run started, so the handlers are detached here, as completion would.
-                provider.MeasurementDataArrived -= new Action<SampleDataPacket>(Provider_MeasurementArrived);
-                provider.MeasurementComplete -= new Action<bool>(Provider_MeasurementComplete);
+                provider.MeasurementDataArrived -= Provider_MeasurementArrived;
+                provider.MeasurementComplete -= Provider_MeasurementComplete;
 
                 string msg;
                 // When the start fails, a reconnect attempt decides between a connection message
@@ -237,8 +236,8 @@ namespace RALRITEC.ViewModels
             // Unsubscribing first keeps late packets from writing into the arrays while the record
             // is read back. Removing with a new delegate works because delegates compare equal by
             // target and method.
-            provider.MeasurementDataArrived -= new Action<SampleDataPacket>(Provider_MeasurementArrived);
-            provider.MeasurementComplete -= new Action<bool>(Provider_MeasurementComplete);
+            provider.MeasurementDataArrived -= Provider_MeasurementArrived;
+            provider.MeasurementComplete -= Provider_MeasurementComplete;
 
             StopElapsedTimer();
             provider.Disconnect();

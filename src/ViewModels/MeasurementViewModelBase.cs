@@ -504,7 +504,7 @@ namespace RALRITEC.ViewModels
         public string Error
         {
             // Record-level errors come from the model unchanged.
-            get { return ((IDataErrorInfo)this.measurement).Error; }
+            get { return this.measurement.Error; }
         }
 
         public string this[string propertyName]
@@ -539,7 +539,7 @@ namespace RALRITEC.ViewModels
                     }
 
                     // Verify general setup properties...
-                    string error = ((IDataErrorInfo)this.measurement)[propertyName];
+                    string error = this.measurement[propertyName];
                     // The dictionary indexer adds a key that does not exist yet, so every property
                     // validated here becomes part of the general result.
                     this.generalSetupProperties[propertyName] = string.IsNullOrEmpty(error);
@@ -553,7 +553,7 @@ namespace RALRITEC.ViewModels
                 else
                 {
                     // Verify official setup properties...
-                    string error = ((IDataErrorInfo)this.measurement)[propertyName];
+                    string error = this.measurement[propertyName];
                     // Only the machine and engine fields seeded in the constructor update the
                     // official flags.
                     if (this.officialSetupProperties.ContainsKey(propertyName))
