@@ -96,17 +96,17 @@ namespace RALRITEC.Models
                 return -0.1M;
 
             double diffmeansquares = 0.0F;
-            int grade = 0;
+            int numSamples = 0;
             for (int i = startIndex; i < startIndex + count; ++i)
             {
                 // Negative samples are skipped and do not count toward the divisor.
                 if (values[i] >= 0.0F)
                 {
                     diffmeansquares += Math.Pow((values[i] - (float)mean), 2);
-                    ++grade;
+                    ++numSamples;
                 }
             }
-            return StandardDeviation(diffmeansquares, grade, mean);
+            return StandardDeviation(diffmeansquares, numSamples, mean);
         }
         /// <summary>
         /// (Overloaded) Compute the Standard Deviation of the given array of floats

@@ -163,22 +163,20 @@ namespace RALRITEC.Services
         /// </summary>
         public bool CreateReport(MeasurementRecord mr)
         {
-            string pathname = this._reportPathname;
             bool isSuccessful = true;
             // create a new doc
             Document document = new Document(PageSize.A5.Rotate(), 18, 18, 18, 18);
             FileStream fileStream = null;
             try
             {
-                fileStream = new FileStream(pathname, FileMode.Create);
+                fileStream = new FileStream(this._reportPathname, FileMode.Create);
                 PdfWriter writer = PdfWriter.GetInstance(document, fileStream);
                 // With a null user password anyone can open the file, but only printing is allowed
                 // without the owner password. Encryption must be set before document.Open.
                 writer.SetEncryption(null, Encoding.UTF8.GetBytes(new NetworkCredential(string.Empty, _ownerPW).Password), PdfWriter.ALLOW_PRINTING, PdfWriter.ENCRYPTION_AES_128);
                 // The viewer hides its toolbar and fits the page to the window when the file
                 // opens.
-                int userAccess = PdfWriter.HideToolbar | PdfWriter.FitWindow;
-                writer.ViewerPreferences = userAccess;
+                writer.ViewerPreferences = PdfWriter.HideToolbar | PdfWriter.FitWindow;
 
                 // Metadata has to be added before document.Open, because the info dictionary is
                 // written when the document opens.
@@ -441,7 +439,7 @@ namespace RALRITEC.Services
             mainTable.AddCell(cell);
 
             // ambient conditions
-            iTextSharp.text.Font test = iTextSharp.text.FontFactory.GetFont(FontFamily, 10, iTextSharp.text.Font.ITALIC);
+            iTextSharp.text.Font italicFont = iTextSharp.text.FontFactory.GetFont(FontFamily, 10, iTextSharp.text.Font.ITALIC);
             iTextSharp.text.Font ambientIF = iTextSharp.text.FontFactory.GetFont(FontFamily, 10, iTextSharp.text.Font.ITALIC | iTextSharp.text.Font.BOLD);
             iTextSharp.text.Chunk title = new iTextSharp.text.Chunk(Strings.T_Ambient_Conditions + ":", ambientIF);
             // "#;;0" prints humidity as a whole number. Its third section makes zero print as "0",
@@ -449,7 +447,7 @@ namespace RALRITEC.Services
             // give "21.3 °C,  101.3 kPa,  46 %RH".
             string conditions = string.Format(Infralution.Localization.Wpf.CultureManager.CurrentCulture, " {0:0.0} °C,  {1:0.0} kPa,  {2:#;;0} %{3}",
                 mr.AmbientTemperature, mr.AmbientPressure, mr.AmbientHumidity, Strings.T_RH);
-            Chunk values = new iTextSharp.text.Chunk(conditions, test);
+            Chunk values = new iTextSharp.text.Chunk(conditions, italicFont);
             Phrase ph = new Phrase();
             ph.Add(title);
             ph.Add(values);
