@@ -217,7 +217,7 @@ namespace RALRITEC.ViewModels
             // after the first 4.5 sec (45 events), if we have received a communication error, check the device for status...
             if (!String.IsNullOrEmpty(data.CommunicationError) && sampleDataArrivedEvents > 45)
             {
-                if (!provider.GetDeviceStatus() || (provider.DeviceStatus & 512) == 0)
+                if (!provider.GetDeviceStatus() || (provider.DeviceStatus & InstrumentStates.Sampling) == 0)
                 {
                     // abort the measurement...
                     provider.StopMeasurement(true);
@@ -246,7 +246,7 @@ namespace RALRITEC.ViewModels
             if (!result)
             {
                 // A false result with no readable status ends here as incomplete. If status is
-                // readable, the record is still read, and a clear 128 bit is only traced.
+                // readable, the record is still read, and a clear Idle bit is only traced.
                 if (!provider.GetDeviceStatus())
                 {
                     HandleIncompleteMeasurement();
@@ -254,7 +254,7 @@ namespace RALRITEC.ViewModels
                 }
                 else
                 {
-                    if ((provider.DeviceStatus & 128) == 0)
+                    if ((provider.DeviceStatus & InstrumentStates.Idle) == 0)
                     {
                         string msg = string.Format("DeviceStatus {0:X} indicates instrument is not in idle state.", provider.DeviceStatus);
                         Trace.WriteLine(msg);
@@ -592,12 +592,12 @@ namespace RALRITEC.ViewModels
             measurement.DeviceStatus = record.DeviceStatus;
             measurement.DataRate = record.DataRate;
 
-            // A calibration older than 365 days sets status bit 1024, which GetMeasurementResult
-            // treats as Invalid.
+            // A calibration older than 365 days sets the CalibrationDue bit, which
+            // GetMeasurementResult treats as Invalid.
             if ((DateTime.Now - measurement.CalDate).TotalDays > 365)
             {
-                measurement.DeviceStatus |= 1024u;
-                provider.CalibrationStatus = 1024u;
+                measurement.DeviceStatus |= InstrumentStates.CalibrationDue;
+                provider.CalibrationStatus = InstrumentStates.CalibrationDue;
             }
 
             // The means are recomputed from the instrument's record, replacing the values computed
@@ -647,7 +647,7 @@ namespace RALRITEC.ViewModels
 
             // the hardware will reject invalid data points (where the means can't be calculated) and substitute -1 for that value so
             // we need to double check our calculated means in the array
-            if (measurement.DeviceErrors != 0 || (measurement.DeviceStatus & 1024u) != 0)
+            if (measurement.DeviceErrors != 0 || (measurement.DeviceStatus & InstrumentStates.CalibrationDue) != 0)
             {
                 // no comparisons can be made because there were errors in the test
                 result = RALRITEC.Models.MeasurementResult.Invalid;

@@ -37,9 +37,9 @@ namespace RALRITEC.ViewModels
             if (_provider.DeviceFound)
             {
                 // Errors are checked only when a device was found. A nonzero error word, or any
-                // status bit within mask 394304, fills ErrorsDetected with the provider's last
-                // error text.
-                if ((_provider.DeviceErrors != 0) || (_provider.DeviceStatus & 394304u) > 0)
+                // status bit within NotReadyOrCalibration, fills ErrorsDetected with the provider's
+                // last error text.
+                if ((_provider.DeviceErrors != 0) || (_provider.DeviceStatus & InstrumentStates.NotReadyOrCalibration) > 0)
                 {
                     ErrorsDetected = provider.GetLastError();
                 }
@@ -52,7 +52,7 @@ namespace RALRITEC.ViewModels
 
             // The run page changes the record status outside this view model, so this message
             // triggers the MovePreviousVisible refresh.
-            Messenger.Default.Register<MeasurementCompleteMessage>(this, (MeasurementCompleteMessage msg) => this.OnPropertyChanged("MovePreviousVisible"));
+            Messenger.Default.Register<MeasurementCompleteMessage>(this, (msg) => this.OnPropertyChanged("MovePreviousVisible"));
 
             // Generate the wizard pages.
             CreatePages(_measurementRecord, _provider, _dialogService);
