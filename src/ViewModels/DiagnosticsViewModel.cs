@@ -199,7 +199,7 @@ namespace RALRITEC.ViewModels
             string units = string.Empty;
             // Each matched row overwrites these before use.
             string format = "#.##;-#.##;0";
-            bool isNearRange = false;
+            bool hasError = false;
 
             foreach (string s in rows)
             {
@@ -217,7 +217,7 @@ namespace RALRITEC.ViewModels
                     // the order of the device string.
                     if (DiagnosticTable.ContainsKey(key))   // On Table?
                     {
-                        isNearRange = (DiagnosticTable[key].ErrorBit & _provider.DeviceErrors) != 0;
+                        hasError = (DiagnosticTable[key].ErrorBit & _provider.DeviceErrors) != 0;
 
                         units = DiagnosticTable[key].Units;
                         localizedName = DiagnosticTable[key].LocalizedName;
@@ -234,7 +234,7 @@ namespace RALRITEC.ViewModels
                             {
                                 // When both limits exist, this replaces the error-bit flag; 85.9
                                 // kPa is flagged, 86.0 kPa is not.
-                                isNearRange = num < DiagnosticTable[key].Min.Value || num > DiagnosticTable[key].Max.Value;
+                                hasError = num < DiagnosticTable[key].Min.Value || num > DiagnosticTable[key].Max.Value;
                             }
                         }
                         else
@@ -244,7 +244,7 @@ namespace RALRITEC.ViewModels
                             text = value;   // Is not a numeric usable number
                         }
 
-                        diagnosticitems.Add(new DiagnosticItem(localizedName, text, isNearRange));
+                        diagnosticitems.Add(new DiagnosticItem(localizedName, text, hasError));
                     }
                 }
             }
