@@ -54,9 +54,9 @@ namespace RALRITEC.Models
         public enum Errors : uint
         {
             FIFO = 0x1,
-            WARMUP = 0x40,
-            CALIBRATION = 0x400,
-            MEMORY = 0x20000,
+            WARMUP = InstrumentStates.WarmUp,
+            CALIBRATION = InstrumentStates.CalibrationDue,
+            MEMORY = InstrumentStates.MemoryFull,
             MASK = WARMUP | CALIBRATION | MEMORY
         }
     }
@@ -67,14 +67,14 @@ namespace RALRITEC.Models
     public enum DeviceErrors : uint
     {
         NoError = 0,
-        BypassFlowError = 0x2,
-        DilutionFlowError = 0x4,
-        SampleFlowError = 0x8,
-        LaserCurrentError = 0x20,
-        OpticsTemperatureError = 0x200,
-        RatioError = 0x800,
-        SaturatorTemperatureError = 0x2000,
-        CondenserTemperatureError = 0x4000,
-        CatalyticStripperTemperatureError = 0x8000
+        BypassFlowError = InstrumentErrors.BypassFlow,
+        DilutionFlowError = InstrumentErrors.DilutionFlow,
+        SampleFlowError = InstrumentErrors.CPCFlow,
+        LaserCurrentError = InstrumentErrors.LaserPower,
+        OpticsTemperatureError = InstrumentErrors.OpticsTemp,
+        RatioError = InstrumentErrors.DilutionRatio,
+        SaturatorTemperatureError = InstrumentErrors.SaturatorTemp,
+        CondenserTemperatureError = InstrumentErrors.CondenserTemp,
+        CatalyticStripperTemperatureError = InstrumentErrors.HeaterTemp
     }
 }
